@@ -239,7 +239,7 @@ namespace com.hp.dfm.bioswmi
         }
 
         // This is a generic function that returns the ItemDispositionCode based on the statusCode pass-in
-        private ItemDispositionCode GetDispositionCode(int iStatusCode)
+        internal ItemDispositionCode GetDispositionCode(int iStatusCode)
         {
             ItemDispositionCode rcDisposition = ItemDispositionCode.Success;
 
