@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,6 +23,34 @@ namespace com.hp.siam.tests
 
         public static void Init()
         {
+        }
+
+        /// <summary>
+        /// Gives the firmware a fresh copy of the shipped machine file and DISM no enabled feature;
+        /// returns the machine file's path.
+        /// </summary>
+        public static string Fresh()
+        {
+            string name = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("DISM_STANDIN_STATE", name + ".dism");
+            Environment.SetEnvironmentVariable("WMI_STANDIN_STATE", name + ".xml");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "machine.xml"), name + ".xml");
+            return name + ".xml";
+        }
+
+        /// <summary>
+        /// The machine file's instance whose Name property is name.
+        /// </summary>
+        public static XElement Setting(XDocument machine, string name)
+        {
+            return machine.Descendants("instance").FirstOrDefault(i => (string)i.Element("Name") == name);
+        }
+
+        public static void Edit(string path, Action<XDocument> change)
+        {
+            XDocument machine = XDocument.Load(path);
+            change(machine);
+            machine.Save(path);
         }
     }
 }

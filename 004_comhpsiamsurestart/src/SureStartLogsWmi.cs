@@ -210,7 +210,7 @@ namespace com.hp.siam.surestart
                 State.logger.error("Error getting SureStart log #{0}. WMI return = 0x{1:X8}, BIOS return = {2}", index, iRet, iBiosRet);
             }
 
-            return iRet;
+            return iRet == 0 ? (int)iBiosRet : iRet;
         }
     }
 }

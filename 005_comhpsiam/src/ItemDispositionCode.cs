@@ -2,6 +2,8 @@ namespace com.hp.siam
 {
     /// <summary>
     /// The result of one item of a SIAM document. The parts spell success both OK and Success.
+    /// The failures carry the value of the firmware or internal code that BiosPublicWmi maps to
+    /// them, so a disposition cast back to int maps to itself and names its own SubcodeInfo.
     /// </summary>
     public enum ItemDispositionCode
     {
@@ -9,12 +11,12 @@ namespace com.hp.siam
         Success = 0,
         OperationFailed = 1,
         UNRECOGNIZED_ITEM = 2,
-        NotExist = 3,
-        NotSupported = 4,
-        NotPreset = 5,
-        SystemCallFailure = 6,
-        TimedOutWaiting = 7,
-        PermissionDenied = 8,
-        DependencyError = 9
+        TimedOutWaiting = 3,
+        SystemCallFailure = 4,
+        PermissionDenied = 6,
+        NotExist = -1,
+        DependencyError = -2,
+        NotSupported = -3,
+        NotPreset = -6
     }
 }

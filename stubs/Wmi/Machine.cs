@@ -329,8 +329,9 @@ namespace System.Management
 
         /// <summary>
         /// hpqBIOSInt{size}: command 0x20006 type 1 gives the audit record count in Data[0], type 2
-        /// the record whose 1-based index is hpqBData[0]. Other requests get a nonzero rwReturnCode
-        /// (3 unknown command, 4 unknown type, 5 bad index or output too small).
+        /// the record whose 1-based index is hpqBData[0], refused with the record's rwReturnCode
+        /// where it has one. Other requests get a nonzero rwReturnCode (3 unknown command, 4
+        /// unknown type, 5 bad index or output too small).
         /// </summary>
         private static ManagementBaseObject BiosInt(XElement ns, int size, ManagementBaseObject inData)
         {
@@ -352,7 +353,9 @@ namespace System.Management
             }
             else if (type == 2 && size >= 16 && input.Length > 0 && input[0] >= 1 && input[0] <= records.Count)
             {
-                Record(records[input[0] - 1]).CopyTo(data, 0);
+                XElement record = records[input[0] - 1];
+                rc = (uint?)record.Attribute("rwReturnCode") ?? 0;
+                Record(record).CopyTo(data, 0);
             }
             else
             {
