@@ -8,7 +8,7 @@ using com.hp.siam.contracts;
 using com.hp.siam.core;
 using com.hp.siam.models;
 
-using com.hp.dfm.biosWmiMimik;
+using com.hp.dfm.bioswmi;
 
 namespace com.hp.siam.deviceguard
 {
@@ -312,7 +312,7 @@ namespace com.hp.siam.deviceguard
             {
                 State.logger.warning("Rollback not supported on a get operation");
                 xmlResponse = "";
-                iRet = (int)SiamResponse.DocumentDispositionCode.OperationFailed;
+                iRet = (int)DocumentDispositionCode.OperationFailed;
             }
             else
             {
@@ -403,7 +403,7 @@ namespace com.hp.siam.deviceguard
                 {
                     State.logger.warning("Rollback not supported");
                     xmlResponse = "";
-                    iRet = (int)SiamResponse.DocumentDispositionCode.OperationFailed;
+                    iRet = (int)DocumentDispositionCode.OperationFailed;
                 }
                 else
                 {
