@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Xml.Linq;
 using Microsoft.Win32;
@@ -148,17 +147,7 @@ namespace com.hp.siam.tests
         [Fact]
         public void InstallutilRunsTheInstallersCommit()
         {
-            var run = Process.Start(new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe com.hp.siam.deviceguard.dll")
-            {
-                UseShellExecute = false,
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                RedirectStandardOutput = true,
-                EnvironmentVariables = { { "MONO_TRACE_LISTENER", "Console.Out" } }
-            });
-            string output = run.StandardOutput.ReadToEnd();
-            run.WaitForExit();
-            Assert.Equal(0, run.ExitCode);
-            Assert.Contains("[TRACEIN] OnCommitting", output);
+            Assert.Contains("[TRACEIN] OnCommitting", TestMachine.InstallUtil("com.hp.siam.deviceguard.dll"));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -44,6 +45,25 @@ namespace com.hp.siam.tests
         public static XElement Setting(XDocument machine, string name)
         {
             return machine.Descendants("instance").FirstOrDefault(i => (string)i.Element("Name") == name);
+        }
+
+        /// <summary>
+        /// Installs the assembly beside the tests with Mono's installutil; returns what it and the
+        /// providers' log print.
+        /// </summary>
+        public static string InstallUtil(string assembly)
+        {
+            var run = Process.Start(new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe " + assembly)
+            {
+                UseShellExecute = false,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                RedirectStandardOutput = true,
+                EnvironmentVariables = { { "MONO_TRACE_LISTENER", "Console.Out" } }
+            });
+            string output = run.StandardOutput.ReadToEnd();
+            run.WaitForExit();
+            Assert.Equal(0, run.ExitCode);
+            return output;
         }
 
         public static void Edit(string path, Action<XDocument> change)
