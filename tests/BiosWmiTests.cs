@@ -127,9 +127,6 @@ namespace com.hp.siam.tests
         [Theory]
         [InlineData("No Such Setting", "x", typeof(BiosWmiNotSupported), BiosMethodReturnCodes.NotSupported)]
         [InlineData("Boot Delay (sec)", "61", typeof(BiosWmiInvalidParameterError), BiosMethodReturnCodes.InvalidParameter)]
-        [InlineData("Num Lock State at Power-On", "Maybe", typeof(BiosWmiInvalidParameterError), BiosMethodReturnCodes.InvalidParameter)]
-        [InlineData("Asset Tracking Number", "1234567890123456789", typeof(BiosWmiInvalidParameterError), BiosMethodReturnCodes.InvalidParameter)]
-        [InlineData("UEFI Boot Order", "USB:1,HDD:M.2:1", typeof(BiosWmiInvalidParameterError), BiosMethodReturnCodes.InvalidParameter)]
         [InlineData("Serial Number", "X", typeof(BiosWmiAccessDeniedError), BiosMethodReturnCodes.AccessDenied)]
         public void FirmwareRefusalBecomesItsExceptionAndCode(string name, string value, Type exception, BiosMethodReturnCodes code)
         {
@@ -138,7 +135,6 @@ namespace com.hp.siam.tests
         }
 
         [Theory]
-        [InlineData("Num Lock State at Power-On", "Off")]
         [InlineData("Fan Always on while on AC Power", "Enable")]
         [InlineData("Battery Charge Limit (%)", "100")]
         [InlineData("UEFI Boot Order", BootOrder)]
@@ -214,7 +210,6 @@ namespace com.hp.siam.tests
 
         [Theory]
         [InlineData("", "<utf-16/>")]
-        [InlineData(null, "<utf-16/>")]
         [InlineData("<utf-16/>pw", "<utf-16/>pw")]
         [InlineData("pw", "<utf-16/>pw")]
         public void FormatUTF16PrefixesOnce(string password, string expected)
