@@ -22,8 +22,6 @@ namespace com.hp.siam.tests
 
         public void Dispose() => bios.Dispose();
 
-        string BeamToken() => (string)XDocument.Load(machine).Descendants("instance").Single(i => i.Attribute("beam") != null).Attribute("beam");
-
         uint BootDelay() => ((BiosNumericSetting)bios.ReadSetting("Boot Delay (sec)")).Value;
 
         void SetSetupPassword(string password) => Assert.Equal(BiosMethodReturnCodes.Success, bios.WriteSetting("Setup Password", password));
@@ -120,7 +118,7 @@ namespace com.hp.siam.tests
             }
             Assert.Throws<BiosWmiAccessDeniedError>(() => bios.WriteSetting("Boot Delay (sec)", "7", "<BEAM/>NOT-THE-TOKEN"));
             Assert.Equal(BiosMethodReturnCodes.AccessDenied, bios.TryWriteSetting("Boot Delay (sec)", "7", "<BEAM/>"));
-            Assert.Equal(BiosMethodReturnCodes.Success, bios.WriteSetting("Boot Delay (sec)", "7", "<BEAM/>" + BeamToken()));
+            Assert.Equal(BiosMethodReturnCodes.Success, bios.WriteSetting("Boot Delay (sec)", "7", "<BEAM/>" + TestMachine.BeamToken(machine)));
             Assert.Equal(7u, BootDelay());
         }
 
@@ -236,7 +234,7 @@ namespace com.hp.siam.tests
             int subcode; string info;
             Assert.Equal(ItemDispositionCode.PermissionDenied, adapter.SetBiosSettingValue("Boot Delay (sec)", "9", out subcode, out info));
             Assert.Equal(ItemDispositionCode.OK, adapter.SetBiosSettingValue("Boot Delay (sec)", "9", "secret", out subcode, out info));
-            Assert.Equal(ItemDispositionCode.OK, adapter.SetBiosSettingValue("Boot Delay (sec)", "8", "<BEAM/>" + BeamToken(), out subcode, out info));
+            Assert.Equal(ItemDispositionCode.OK, adapter.SetBiosSettingValue("Boot Delay (sec)", "8", "<BEAM/>" + TestMachine.BeamToken(machine), out subcode, out info));
             Assert.Equal(8u, BootDelay());
         }
     }

@@ -10,7 +10,6 @@ namespace com.hp.siam.tests
 {
     public class DeviceGuardTests
     {
-        const string Beam = "BEAM-7Q4K-2M9X-STANDIN";
         const string Vbs = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\DeviceGuard";
         readonly string machine;
 
@@ -103,7 +102,7 @@ namespace com.hp.siam.tests
                 new[] { "Subcode", "SubcodeInfo", "Info" }.Select(a => (string)item.Attribute(a)));
 
             TestMachine.Edit(machine, m => TestMachine.Setting(m, "Virtualization Technology (VTx)").Remove());
-            item = Put("Enable", "<BeamParam Name=\"USB Storage Boot\" Value=\"Disable\" AuthString=\"" + Beam + "\"/>", 8);
+            item = Put("Enable", "<BeamParam Name=\"USB Storage Boot\" Value=\"Disable\" AuthString=\"" + TestMachine.BeamToken(machine) + "\"/>", 8);
             Assert.Equal("Disable", Firmware("USB Storage Boot"));
             Assert.Equal(new[] { "4", "Network (PXE) Boot" }, new[] { "Subcode", "SubcodeInfo" }.Select(a => (string)item.Attribute(a)));
             Assert.Null(Registry.GetValue(Vbs, "EnableVirtualizationBasedSecurity", null));

@@ -11,7 +11,6 @@ namespace com.hp.siam.tests
 {
     public class SureStartTests
     {
-        const string Beam = "BEAM-7Q4K-2M9X-STANDIN";
         readonly string machine;
 
         public SureStartTests()
@@ -89,7 +88,7 @@ namespace com.hp.siam.tests
         public void PutWithBeamParamsSendsTheFirstOnesNameAndValueWithItsAuthString()
         {
             TestMachine.Edit(machine, m => TestMachine.Setting(m, "Setup Password").SetAttributeValue("password", "secret"));
-            XElement rsp = Task(Put, "<SiamPut Name=\"LockBIOSVersion\" Value=\"Enable\"><BeamParam Name=\"Lock BIOS Version\" Value=\"Enable\" AuthString=\"" + Beam + "\"/></SiamPut>"
+            XElement rsp = Task(Put, "<SiamPut Name=\"LockBIOSVersion\" Value=\"Enable\"><BeamParam Name=\"Lock BIOS Version\" Value=\"Enable\" AuthString=\"" + TestMachine.BeamToken(machine) + "\"/></SiamPut>"
                 + "<SiamPut Name=\"LockBIOSVersion\" Value=\"Disable\"><BeamParam Name=\"Lock BIOS Version\" Value=\"Disable\" AuthString=\"forged\"/></SiamPut>"
                 + "<SiamPut Name=\"SureStartRecoveryPolicy\" Value=\"Manual\"/>");
             Assert.Equal(new[] { "0", ((int)ItemDispositionCode.PermissionDenied).ToString(), ((int)ItemDispositionCode.PermissionDenied).ToString() }, Codes(rsp));

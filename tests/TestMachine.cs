@@ -66,6 +66,14 @@ namespace com.hp.siam.tests
             return output;
         }
 
+        /// <summary>
+        /// The BEAM authorization the machine file's firmware accepts.
+        /// </summary>
+        public static string BeamToken(string path)
+        {
+            return (string)XDocument.Load(path).Descendants("instance").Single(i => i.Attribute("beam") != null).Attribute("beam");
+        }
+
         public static void Edit(string path, Action<XDocument> change)
         {
             XDocument machine = XDocument.Load(path);
