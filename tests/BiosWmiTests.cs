@@ -146,6 +146,25 @@ namespace com.hp.siam.tests
         }
 
         [Fact]
+        public void ConfigurationWmiSkipsAnEmptyEnumerationEntryAndReadsItsOwnNamespace()
+        {
+            TestMachine.Edit(machine, m =>
+            {
+                TestMachine.Setting(m, "Fan Always on while on AC Power").Element("Value").Value = "Disable,,*Enable";
+                var copy = new XElement(m.Root.Element("namespace"));
+                copy.SetAttributeValue("name", @"root\Copy");
+                copy.Descendants("Value").First(v => v.Value == "Disable,,*Enable").Value = "*Disable,Enable";
+                m.Root.Add(copy);
+            });
+            string value;
+            Assert.True(new BiosConfigurationWmi().GetBiosSettingValue("Fan Always on while on AC Power", out value));
+            Assert.Equal("Enable", value);
+            var other = new BiosConfigurationWmi(null, @"root\Copy");
+            Assert.True(other.GetBiosSettingValue("Fan Always on while on AC Power", out value));
+            Assert.Equal("Disable", value);
+        }
+
+        [Fact]
         public void ConfigurationWmiGivesTheOrderAsArrayAndWritesWithItsCode()
         {
             var wmi = new BiosConfigurationWmi();

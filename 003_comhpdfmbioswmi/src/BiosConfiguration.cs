@@ -414,6 +414,7 @@ namespace com.hp.dfm.bioswmi
             ManagementBaseObject callParmsCopy = _biosInterfaceInstance.GetMethodParameters("SetSystemDefaults");
             callParmsCopy["Password"] = BiosPassword.FormatUTF16(password);
 
+            using (callParmsCopy)
             using (ManagementBaseObject result = _biosInterfaceInstance.InvokeMethod("SetSystemDefaults", callParmsCopy, null))
             {
                 switch ((uint)result["Return"])

@@ -5,16 +5,19 @@ using com.hp.dfm.bioswmi.Models;
 namespace com.hp.dfm.bioswmi
 {
     /// <summary>
-    /// Each Get/Set helper opens and disposes its own local BiosConfiguration on the fixed
-    /// namespace, ignoring the computer and namespace this instance was built with.
+    /// Each Get/Set helper opens and disposes its own BiosConfiguration on the computer and
+    /// namespace this instance was built with.
     /// </summary>
     public class BiosConfigurationWmi : BiosConfiguration
     {
         public BiosPublicWmi publicwmi = new BiosPublicWmi();
 
+        private readonly string computer;
+        private readonly string biosNamespace = "root\\IXVEVO\\InstrumentedBIOS";
+
         public BiosConfigurationWmi() : base(null, "root\\IXVEVO\\InstrumentedBIOS") { }
-        public BiosConfigurationWmi(string computer) : base(computer, "root\\IXVEVO\\InstrumentedBIOS") { }
-        public BiosConfigurationWmi(string computer, string biosNamespace) : base(computer, biosNamespace) { }
+        public BiosConfigurationWmi(string computer) : base(computer, "root\\IXVEVO\\InstrumentedBIOS") { this.computer = computer; }
+        public BiosConfigurationWmi(string computer, string biosNamespace) : base(computer, biosNamespace) { this.computer = computer; this.biosNamespace = biosNamespace; }
 
         /// <summary>
         /// GetBiosSettingValue: This function will return the value of the bios setting user passed
@@ -34,7 +37,7 @@ namespace com.hp.dfm.bioswmi
 
             value = string.Empty;
 
-            using (BiosConfiguration classbiosConfig = new BiosConfiguration(null, "root\\IXVEVO\\InstrumentedBIOS"))
+            using (BiosConfiguration classbiosConfig = new BiosConfiguration(computer, biosNamespace))
             {
 
                 BiosMethodReturnCodes ret;
@@ -54,9 +57,7 @@ namespace com.hp.dfm.bioswmi
                             foreach (string str in s)
                             {
                                 string strTrim = str.Trim();
-                                // An empty entry, such as the one left by a trailing comma, throws
-                                // IndexOutOfRangeException here.
-                                if (strTrim[0].Equals('*'))
+                                if (strTrim != string.Empty && strTrim[0].Equals('*'))
                                 {
                                     value = strTrim.Remove(0, 1);
                                     break;
@@ -103,7 +104,7 @@ namespace com.hp.dfm.bioswmi
 
             asValue = null;
 
-            using (BiosConfiguration classbiosConfig = new BiosConfiguration(null, "root\\IXVEVO\\InstrumentedBIOS"))
+            using (BiosConfiguration classbiosConfig = new BiosConfiguration(computer, biosNamespace))
             {
 
                 BiosMethodReturnCodes ret;
@@ -118,8 +119,8 @@ namespace com.hp.dfm.bioswmi
                             string[] orderList = (setting as BiosOrderedListSetting).CurrentValueFormatted.ToString().Split(',');
                             int orderSize = orderList.Length;
                             int valCount = 0;
-                            // Empty entries are skipped, but the array keeps its full length. For
-                            // example, "A,,B" gives {"A","B",null}.
+                            // Empty entries are skipped, and the array is cut to the entries kept. For
+                            // example, "A,,B" gives {"A","B"}.
                             asValue = new string[orderList.Length];
                             for (; orderSize > 0; orderSize--)
                             {
@@ -129,6 +130,7 @@ namespace com.hp.dfm.bioswmi
                                     asValue[valCount++] = str;
                                 }
                             }
+                            Array.Resize(ref asValue, valCount);
                             break;
                         default:
                             asValue = null;
@@ -149,7 +151,7 @@ namespace com.hp.dfm.bioswmi
         /// <returns>The result code of the write.</returns>
         public BiosMethodReturnCodes SetBiosSettingValue(string name, string value, string password = null)
         {
-            using (BiosConfiguration classbiosConfig = new BiosConfiguration(null, "root\\IXVEVO\\InstrumentedBIOS"))
+            using (BiosConfiguration classbiosConfig = new BiosConfiguration(computer, biosNamespace))
             {
                 return classbiosConfig.TryWriteSetting(name, value, password);
             }

@@ -44,11 +44,14 @@ namespace com.hp.dfm.bioswmi
                 // This query uses single-quoted literals, so single quotes are escaped here,
                 // unlike the double-quote escaping in BiosConfiguration.
                 String sQuery = string.Format(GET_SETTING_QUERY_FMT, EscapeWqlString(sName));
-                ManagementObjectSearcher mos = new ManagementObjectSearcher(PUBLIC_WMI_NAMESPACE, sQuery);
-                foreach (ManagementObject obj in mos.Get())
+                using (ManagementObjectSearcher mos = new ManagementObjectSearcher(PUBLIC_WMI_NAMESPACE, sQuery))
+                using (ManagementObjectCollection moc = mos.Get())
                 {
-                    moSetting = obj;
-                    break;
+                    foreach (ManagementObject obj in moc)
+                    {
+                        moSetting = obj;
+                        break;
+                    }
                 }
 
                 if (moSetting == null)
