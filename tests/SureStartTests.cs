@@ -107,6 +107,10 @@ namespace com.hp.siam.tests
             Assert.Equal(new[] { "0", unrecognized, unrecognized }, Codes(rsp));
             Assert.True(State.IsI1Allowed);
             Assert.Equal("Enable", Firmware("Lock BIOS Version"));
+
+            string failing = new XAttribute("Value", "<SiamRequest><SiamPut Name=\"SureStartRecoveryPolicy\" Value=\"Sometimes\"/></SiamRequest>").ToString();
+            rsp = Task(Exec, "<SiamExec Method=\"SetComponentManagedMode\"><SiamExecParameter Name=\"ManagedMode\" Value=\"Enable\"/><SiamExecParameter Name=\"put\" " + failing + "/></SiamExec>");
+            Assert.Equal(new[] { ((int)ItemDispositionCode.OperationFailed).ToString() }, Codes(rsp));
         }
 
         [Theory]

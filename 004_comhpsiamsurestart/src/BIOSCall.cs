@@ -87,11 +87,13 @@ namespace com.hp.siam.surestart
             {
                 ManagementScope msc = new ManagementScope(@"\\.\root\WMI");
                 ObjectQuery Oq = new ObjectQuery("SELECT * FROM hpqBIntM");
-                ManagementObjectSearcher Oms = new ManagementObjectSearcher(msc, Oq);
-
-                if (Oms.Get().Count > 0)
+                using (ManagementObjectSearcher Oms = new ManagementObjectSearcher(msc, Oq))
+                using (ManagementObjectCollection Omc = Oms.Get())
                 {
-                    bSupported = true;
+                    if (Omc.Count > 0)
+                    {
+                        bSupported = true;
+                    }
                 }
             }
             catch (ManagementException)

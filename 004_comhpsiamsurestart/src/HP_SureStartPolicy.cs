@@ -7,6 +7,7 @@ using com.hp.siam.core;
 using System.IO;
 using System.Management;
 using System.Linq;
+using System.Xml.Linq;
 using com.hp.dfm.bioswmi;
 
 namespace com.hp.siam.surestart
@@ -44,9 +45,7 @@ namespace com.hp.siam.surestart
             {
                 Assembly thisAssemblyInfo = Assembly.GetExecutingAssembly();
                 string version = thisAssemblyInfo.GetName().Version.ToString();
-                // This is the GUID of the runtime type of the Assembly object, not a GUID read
-                // from this assembly's attributes.
-                Guid implementationGUID = thisAssemblyInfo.GetType().GUID;
+                Guid implementationGUID = typeof(HP_SureStartPolicy).GUID;
 
                 State.Register(identifier, name, version, publisher, correlationId, implementationGUID);
             }
@@ -291,15 +290,16 @@ namespace com.hp.siam.surestart
                 child_sysdirectory = child_sysdirectory.TrimEnd(new[] { '\\' });
                 child_sysdirectory = String.Format("\"{0}\"", child_sysdirectory);
 
-                ManagementObjectSearcher disksearch = new ManagementObjectSearcher("select * from Win32_DiskDrive");
+                using (ManagementObjectSearcher disksearch = new ManagementObjectSearcher("select * from Win32_DiskDrive"))
+                using (ManagementObjectCollection disks = disksearch.Get())
                 // The inner association query does not use the drive, so it repeats once per disk.
                 // Each repeat reaches the same result and writes the same value again.
-                foreach (var query in disksearch.Get())
+                foreach (var query in disks)
                 {
                     var ii = query["DeviceId"];
-                    var q2 = new ManagementObjectSearcher("select * from Win32_LogicalDiskToPartition");
-
-                    foreach (ManagementObject drive in q2.Get())
+                    using (var q2 = new ManagementObjectSearcher("select * from Win32_LogicalDiskToPartition"))
+                    using (ManagementObjectCollection links = q2.Get())
+                    foreach (ManagementObject drive in links)
                     {
                         var w = drive["Antecedent"];
 
@@ -317,8 +317,9 @@ namespace com.hp.siam.surestart
                             // stringVal[1] still carries its quotes, so it can go straight into
                             // the WQL literal. temp is stripped of them so it can be compared with
                             // Name.
-                            ManagementObjectSearcher innerdisksearch = new ManagementObjectSearcher($"select * from Win32_DiskPartition where DeviceID = {stringVal[1]}");
-                            foreach (var q in innerdisksearch.Get())
+                            using (ManagementObjectSearcher innerdisksearch = new ManagementObjectSearcher($"select * from Win32_DiskPartition where DeviceID = {stringVal[1]}"))
+                            using (ManagementObjectCollection partitions = innerdisksearch.Get())
+                            foreach (var q in partitions)
                             {
                                 if (temp.Equals(q.Properties["Name"].Value))
                                 {
@@ -670,8 +671,7 @@ namespace com.hp.siam.surestart
             int retValue;
 
             DocumentParser parser = new DocumentParser();
-            // The format string has no placeholder, so the document itself is never logged.
-            State.logger.verbose("Received GET document: ", xmlDocument);
+            State.logger.verbose("Received GET document: {0}", xmlDocument);
 
             List<SiamDirective> directives;
             bool rollback = false;
@@ -807,6 +807,7 @@ namespace com.hp.siam.surestart
                     foreach (SiamDirective directive in directives)
                     {
                         SiamExec item = (SiamExec)directive;
+                        bool putFailed = false;
                         // A method name other than SetComponentManagedMode skips this block and
                         // goes straight to evaluateExecOperation, which reports it as
                         // UNRECOGNIZED_ITEM.
@@ -826,8 +827,8 @@ namespace com.hp.siam.surestart
                                 continue;
                             }
                             // Each non-empty "put" parameter holds a full put document that is
-                            // applied through put. Its xmlResponse is overwritten by the final
-                            // toXml, so the caller never sees the nested results.
+                            // applied through put. A refused document or a failed item answers the
+                            // method with OperationFailed; the nested response itself is not passed on.
                             foreach (SiamExecParameter b in (List<SiamExecParameter>)item.Parameters)
                             {
                                 if (b.Name.Equals("put"))
@@ -839,7 +840,8 @@ namespace com.hp.siam.surestart
 
                                         string strPUTXMLDoc = (string)b.Value;
                                         State.logger.verbose("SetComponentManagedMode(), strPUTXMLDoc length = {0}", strPUTXMLDoc.Length);
-                                        put(strPUTXMLDoc, out xmlResponse);
+                                        putFailed |= put(strPUTXMLDoc, out xmlResponse) != (int)DocumentDispositionCode.OK
+                                            || XElement.Parse(xmlResponse).Elements().Any(e => (int)e.Attribute("Code") != (int)ItemDispositionCode.OK);
                                     }
                                     else
                                     {
@@ -851,8 +853,15 @@ namespace com.hp.siam.surestart
                         }
                         State.logger.verbose("Adding directive {0}", item.Method);
                         // After successful managed-mode handling, this adds the OK
-                        // acknowledgement. Both paths add exactly one response per directive.
-                        rsp.responses.Add(evaluateExecOperation(item));
+                        // acknowledgement, or OperationFailed when a nested put failed. Both paths
+                        // add exactly one response per directive.
+                        SiamExecResponseMethodItem execRsp = evaluateExecOperation(item);
+                        if (putFailed)
+                        {
+                            execRsp.Code = (int)ItemDispositionCode.OperationFailed;
+                            execRsp.Info = SiamDirective.ItemDispositionCodeDictionary[ItemDispositionCode.OperationFailed];
+                        }
+                        rsp.responses.Add(execRsp);
                     }
 
                     retValue = (int)rsp.toXml(DocumentDispositionCode.OK, out xmlResponse);
