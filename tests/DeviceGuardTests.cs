@@ -123,6 +123,17 @@ namespace com.hp.siam.tests
             Assert.Equal("Item is not known.", (string)unknown.Attribute("Info"));
         }
 
+        [Fact]
+        public void PutRefusesRollbackAndUndecodableDocumentsAndGivesTheFirstFailure()
+        {
+            string rsp;
+            Assert.Equal(1, HP_DeviceGuardPolicy.put("<SiamRequest Rollback=\"true\"><SiamPut Name=\"ActivateDeviceGuard\" Value=\"Enable\"/></SiamRequest>", out rsp));
+            Assert.Equal(2, HP_DeviceGuardPolicy.put("<SiamRequest><SiamGet Name=\"ActivateDeviceGuard\"/></SiamRequest>", out rsp));
+            Assert.Equal("", rsp);
+            Assert.Null(Registry.GetValue(Vbs, "EnableVirtualizationBasedSecurity", null));
+            Assert.Equal(1, HP_DeviceGuardPolicy.put("<SiamRequest><SiamPut Name=\"Color\" Value=\"Red\"/><SiamPut Name=\"ActivateDeviceGuard\" Value=\"Toggle\"/></SiamRequest>", out rsp));
+        }
+
         static string PutRaw(string body)
         {
             string rsp;

@@ -65,6 +65,7 @@ namespace com.hp.siam.deviceguard
             catch (Exception ex)
             {
                 State.logger.error(ex.Message);
+                throw;
             }
         }
 
@@ -133,6 +134,7 @@ namespace com.hp.siam.deviceguard
                 {
                     DeviceGuardFunctions.DismNativeMethods.DismFeatureInfo_ info =
                         (DeviceGuardFunctions.DismNativeMethods.DismFeatureInfo_)Marshal.PtrToStructure(pDismFeatureInfo, typeof(DeviceGuardFunctions.DismNativeMethods.DismFeatureInfo_));
+                    DeviceGuardFunctions.DismNativeMethods.DismDelete(pDismFeatureInfo);
 
                     // Only Installed maps to true; any other state reports false.
                     if ((DeviceGuardFunctions.DismNativeMethods.DismPackageFeatureState)info.FeatureState == DeviceGuardFunctions.DismNativeMethods.DismPackageFeatureState.Installed)

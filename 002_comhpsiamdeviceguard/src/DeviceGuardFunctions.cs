@@ -116,6 +116,9 @@ namespace com.hp.siam.deviceguard
 
             [DllImport("DismApi.dll", CharSet = CharSet.Unicode)]
             public static extern int DismGetFeatureInfo(DismSession session, string featureName, string identifier, DismPackageIdentifier packageIdentifier, out IntPtr featureInfo);
+
+            [DllImport("DismApi.dll", CharSet = CharSet.Unicode)]
+            public static extern int DismDelete(IntPtr dismStructure);
         }
 
         /// <summary>

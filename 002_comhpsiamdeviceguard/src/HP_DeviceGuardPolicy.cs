@@ -58,7 +58,7 @@ namespace com.hp.siam.deviceguard
             {
                 var assembly = Assembly.GetExecutingAssembly();
                 string version = assembly.GetName().Version.ToString();
-                var correlationIdentifier = assembly.GetType().GUID;
+                var correlationIdentifier = typeof(HP_DeviceGuardPolicy).GUID;
                 State.Register(identifier, name, version, publisher, correlationId, correlationIdentifier);
             }
             State.logger.traceout();
@@ -299,7 +299,7 @@ namespace com.hp.siam.deviceguard
             DocumentParser reqParser = new DocumentParser();
             List<SiamDirective> directives;
             bool isRollbackNeeded = false;
-            State.logger.verbose("Received GET document: ", xmlDocument);
+            State.logger.verbose("Received GET document: {0}", xmlDocument);
 
             DocumentDispositionCode response = reqParser.DecodeRequestDirectives(xmlDocument, out directives, out isRollbackNeeded, SiamRequestDirectiveType.SiamGet);
             if (response != 0)
@@ -351,11 +351,13 @@ namespace com.hp.siam.deviceguard
             {
                 State.logger.verbose("DecodeRequestDirectives failed to process input. Response = {0}", response);
                 xmlResponse = "";
+                returnCode = (int)response;
             }
             else if (isRollbackNeeded)
             {
                 State.logger.verbose("We don't support rollback currently, failing the request.");
                 xmlResponse = "";
+                returnCode = (int)DocumentDispositionCode.OperationFailed;
             }
             else
             {
@@ -363,12 +365,16 @@ namespace com.hp.siam.deviceguard
                 resp.responses = new List<SiamPutItemResponse>();
 
                 // Directives are applied one at a time in document order. Each one may change
-                // BIOS, registry and Windows features before the next starts.
+                // BIOS, registry and Windows features before the next starts. The first failing
+                // directive's code is returned.
                 foreach (SiamDirective ditem in directives)
                 {
                     item = evaluatePutOperation((SiamPut)ditem);
                     resp.responses.Add(item);
-                    returnCode = item.Code;
+                    if (returnCode == 0)
+                    {
+                        returnCode = item.Code;
+                    }
                 }
                 resp.toXml(DocumentDispositionCode.Success, out xmlResponse);
             }

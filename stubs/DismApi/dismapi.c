@@ -132,7 +132,7 @@ int32_t DismDisableFeature(uintptr_t session, const uint16_t *featureName, const
     return rc != S_OK || !is_enabled(name) ? rc : set_enabled(name, 0);
 }
 
-/* One allocation holds the struct and its strings; it is never freed (DismDelete is not part of the stand-in). */
+/* One allocation holds the struct and its strings; DismDelete frees it. */
 int32_t DismGetFeatureInfo(uintptr_t session, const uint16_t *featureName, const uint16_t *identifier, int32_t packageIdentifier, DismFeatureInfo **featureInfo)
 {
     char name[512];
@@ -150,5 +150,11 @@ int32_t DismGetFeatureInfo(uintptr_t session, const uint16_t *featureName, const
     info->DisplayName = info->Description = text + len + 1;
     info->FeatureState = is_enabled(name) ? DismStateInstalled : DismStateStaged;
     *featureInfo = info;
+    return S_OK;
+}
+
+int32_t DismDelete(void *dismStructure)
+{
+    free(dismStructure);
     return S_OK;
 }
