@@ -13,10 +13,10 @@ namespace com.hp.dfm.bioswmi
         public BiosPublicWmi publicwmi = new BiosPublicWmi();
 
         private readonly string computer;
-        private readonly string biosNamespace = "root\\IXVEVO\\InstrumentedBIOS";
+        private readonly string biosNamespace;
 
-        public BiosConfigurationWmi() : base(null, "root\\IXVEVO\\InstrumentedBIOS") { }
-        public BiosConfigurationWmi(string computer) : base(computer, "root\\IXVEVO\\InstrumentedBIOS") { this.computer = computer; }
+        public BiosConfigurationWmi() : this(null, "root\\IXVEVO\\InstrumentedBIOS") { }
+        public BiosConfigurationWmi(string computer) : this(computer, "root\\IXVEVO\\InstrumentedBIOS") { }
         public BiosConfigurationWmi(string computer, string biosNamespace) : base(computer, biosNamespace) { this.computer = computer; this.biosNamespace = biosNamespace; }
 
         /// <summary>
