@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Linq;
 using Microsoft.Win32;
-using com.hp.dfm.bioswmi;
 using com.hp.siam.deviceguard;
 using Xunit;
 
@@ -18,13 +17,6 @@ namespace com.hp.siam.tests
             TestMachine.Init();
             machine = TestMachine.Fresh();
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\DeviceGuard", false);
-        }
-
-        static string Firmware(string name)
-        {
-            string value;
-            new BiosPublicWmi().GetBiosSettingValue(name, out value);
-            return value;
         }
 
         static XElement Put(string value, string beam = "", int code = 0)
@@ -70,7 +62,7 @@ namespace com.hp.siam.tests
         {
             Assert.Equal("0", (string)Put("Enable").Attribute("Code"));
             Assert.Equal(new[] { "Enable", "Disable", "UEFI Native (Without CSM)", "Enable" },
-                new[] { "Virtualization Technology (VTx)", "USB Storage Boot", "Boot Mode", "Secure Boot" }.Select(Firmware));
+                new[] { "Virtualization Technology (VTx)", "USB Storage Boot", "Boot Mode", "Secure Boot" }.Select(TestMachine.Firmware));
             Assert.Equal(1, Registry.GetValue(Vbs, "EnableVirtualizationBasedSecurity", null));
             Features(true);
             Assert.Equal("Enabled", DeviceGuardFunctions.GetDeviceGuardStatus());
@@ -88,7 +80,7 @@ namespace com.hp.siam.tests
         {
             TestMachine.Edit(machine, m => m.Descendants("instance").Single(i => ((string)i.Attribute("class")).StartsWith(cls)).SetElementValue(property, value));
             Assert.Equal(code.ToString(), (string)Put("Enable", code: code).Attribute("Code"));
-            Assert.Equal("Disable", Firmware("Virtualization Technology (VTx)"));
+            Assert.Equal("Disable", TestMachine.Firmware("Virtualization Technology (VTx)"));
             Assert.Null(Registry.GetValue(Vbs, "EnableVirtualizationBasedSecurity", null));
             Features(false);
         }
@@ -103,7 +95,7 @@ namespace com.hp.siam.tests
 
             TestMachine.Edit(machine, m => TestMachine.Setting(m, "Virtualization Technology (VTx)").Remove());
             item = Put("Enable", "<BeamParam Name=\"USB Storage Boot\" Value=\"Disable\" AuthString=\"" + TestMachine.BeamToken(machine) + "\"/>", 8);
-            Assert.Equal("Disable", Firmware("USB Storage Boot"));
+            Assert.Equal("Disable", TestMachine.Firmware("USB Storage Boot"));
             Assert.Equal(new[] { "4", "Network (PXE) Boot" }, new[] { "Subcode", "SubcodeInfo" }.Select(a => (string)item.Attribute(a)));
             Assert.Null(Registry.GetValue(Vbs, "EnableVirtualizationBasedSecurity", null));
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management.Instrumentation;
 using System.Xml.Linq;
-using com.hp.dfm.bioswmi;
 using com.hp.siam.surestart;
 using Xunit;
 
@@ -17,13 +16,6 @@ namespace com.hp.siam.tests
         {
             TestMachine.Init();
             machine = TestMachine.Fresh();
-        }
-
-        static string Firmware(string name)
-        {
-            string value;
-            Assert.Equal(ItemDispositionCode.OK, new BiosPublicWmi().GetBiosSettingValue(name, out value));
-            return value;
         }
 
         static XElement Task(Func<string, Tuple<int, string>> task, string body, int code = 0, string rollback = "false")
@@ -70,7 +62,7 @@ namespace com.hp.siam.tests
             Assert.Null(Task(Put, "<SiamPut Name=\"LockBIOSVersion\" Value=\"Enable\"/>", 3, "true"));
             Assert.Null(Task(Exec, "<SiamExec Method=\"Reboot\"/>", 3, "true"));
             Assert.Null(Task(Put, "<SiamGet Name=\"LockBIOSVersion\"/>", 2));
-            Assert.Equal("Disable", Firmware("Lock BIOS Version"));
+            Assert.Equal("Disable", TestMachine.Firmware("Lock BIOS Version"));
         }
 
         [Fact]
@@ -79,9 +71,9 @@ namespace com.hp.siam.tests
             XElement rsp = Task(Put, "<SiamPut Name=\"SureStartSecurityEventPolicy\" Value=\"Log Event only\"/><SiamPut Name=\"lockbiosversion\" Value=\"Enabled\"/>"
                 + "<SiamPut Name=\"SureStartRecoveryPolicy\" Value=\"Sometimes\"/><SiamPut Name=\"Nope\" Value=\"Enable\"/>");
             Assert.Equal(new[] { "0", "0", ((int)ItemDispositionCode.SystemCallFailure).ToString(), ((int)ItemDispositionCode.UNRECOGNIZED_ITEM).ToString() }, Codes(rsp));
-            Assert.Equal("Log Event Only", Firmware("Sure Start Security Event Policy"));
-            Assert.Equal("Enable", Firmware("Lock BIOS Version"));
-            Assert.Equal("Automatic", Firmware("BIOS Data Recovery Policy"));
+            Assert.Equal("Log Event Only", TestMachine.Firmware("Sure Start Security Event Policy"));
+            Assert.Equal("Enable", TestMachine.Firmware("Lock BIOS Version"));
+            Assert.Equal("Automatic", TestMachine.Firmware("BIOS Data Recovery Policy"));
         }
 
         [Fact]
@@ -93,7 +85,7 @@ namespace com.hp.siam.tests
                 + "<SiamPut Name=\"SureStartRecoveryPolicy\" Value=\"Manual\"/>");
             Assert.Equal(new[] { "0", ((int)ItemDispositionCode.PermissionDenied).ToString(), ((int)ItemDispositionCode.PermissionDenied).ToString() }, Codes(rsp));
             Assert.Equal("6", (string)rsp.Elements().ElementAt(1).Attribute("Subcode"));
-            Assert.Equal("Enable", Firmware("Lock BIOS Version"));
+            Assert.Equal("Enable", TestMachine.Firmware("Lock BIOS Version"));
         }
 
         [Fact]
@@ -106,7 +98,7 @@ namespace com.hp.siam.tests
             string unrecognized = ((int)ItemDispositionCode.UNRECOGNIZED_ITEM).ToString();
             Assert.Equal(new[] { "0", unrecognized, unrecognized }, Codes(rsp));
             Assert.True(State.IsI1Allowed);
-            Assert.Equal("Enable", Firmware("Lock BIOS Version"));
+            Assert.Equal("Enable", TestMachine.Firmware("Lock BIOS Version"));
 
             string failing = new XAttribute("Value", "<SiamRequest><SiamPut Name=\"SureStartRecoveryPolicy\" Value=\"Sometimes\"/></SiamRequest>").ToString();
             rsp = Task(Exec, "<SiamExec Method=\"SetComponentManagedMode\"><SiamExecParameter Name=\"ManagedMode\" Value=\"Enable\"/><SiamExecParameter Name=\"put\" " + failing + "/></SiamExec>");

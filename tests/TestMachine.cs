@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using com.hp.dfm.bioswmi;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,6 +38,16 @@ namespace com.hp.siam.tests
             Environment.SetEnvironmentVariable("WMI_STANDIN_STATE", name + ".xml");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "machine.xml"), name + ".xml");
             return name + ".xml";
+        }
+
+        /// <summary>
+        /// The firmware setting's value, read through the public WMI as the providers read it.
+        /// </summary>
+        public static string Firmware(string name)
+        {
+            string value;
+            Assert.Equal(ItemDispositionCode.OK, new BiosPublicWmi().GetBiosSettingValue(name, out value));
+            return value;
         }
 
         /// <summary>
