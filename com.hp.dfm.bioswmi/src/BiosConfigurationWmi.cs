@@ -78,7 +78,7 @@ namespace com.hp.dfm.bioswmi
                             value = (setting as BiosStringSetting).Value;
                             break;
                         default:
-                            value = string.Empty; ;
+                            value = string.Empty;
                             break;
 
                     }

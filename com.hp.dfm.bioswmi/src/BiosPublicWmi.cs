@@ -219,8 +219,7 @@ namespace com.hp.dfm.bioswmi
                 if ((moSetting["__CLASS"] as string) == CLASS_ORDERED_LIST)
                 {
 
-                    Object rawClass = moSetting["Size"];
-                    UInt32 size = (UInt32)rawClass;
+                    UInt32 size = (UInt32)moSetting["Size"];
 
                     string[] sValuesDelimited = ((string)moSetting["Value"]).Split(',');
 

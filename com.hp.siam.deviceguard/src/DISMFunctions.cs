@@ -40,13 +40,13 @@ namespace com.hp.siam.deviceguard
                     DeviceGuardFunctions.iProcessID = System.Diagnostics.Process.GetCurrentProcess().Id;
 
                     State.logger.verbose("DISMFunctions(), calling DismInitialize() first time, iProceddID : {0}", DeviceGuardFunctions.iProcessID);
-                    iRetval = DeviceGuardFunctions.DismNativeMethods.DismInitialize((uint)1, null, null);
+                    iRetval = DeviceGuardFunctions.DismNativeMethods.DismInitialize(1, null, null);
                     if (iRetval != 0)
                     {
-                        State.logger.error("DISMFunctions(), error in DismInitialize(), iRetVal = '{0}'", (int)iRetval);
+                        State.logger.error("DISMFunctions(), error in DismInitialize(), iRetVal = '{0}'", iRetval);
                         throw new Exception();
                     }
-                    State.logger.verbose("DISMFunctions(), success in DismInitialize(), iRetVal = '{0}'", (int)iRetval);
+                    State.logger.verbose("DISMFunctions(), success in DismInitialize(), iRetVal = '{0}'", iRetval);
                 }
                 else if(DeviceGuardFunctions.iProcessID == System.Diagnostics.Process.GetCurrentProcess().Id)
                 {
@@ -56,10 +56,10 @@ namespace com.hp.siam.deviceguard
                 iRetval = DeviceGuardFunctions.DismNativeMethods.DismOpenSession("DISM_{53BFAE52-B167-4E2F-A258-0A37B57FF845}", null, null, out session);
                 if (iRetval != 0)
                 {
-                    State.logger.error("DISMFunctions(), error in DismOpenSession(), iRetVal = '{0}'", (int)iRetval);
+                    State.logger.error("DISMFunctions(), error in DismOpenSession(), iRetVal = '{0}'", iRetval);
                     throw new Exception();
                 }
-                State.logger.verbose("DISMFunctions(), success in DismOpenSession(), iRetVal = '{0}'", (int)iRetval);
+                State.logger.verbose("DISMFunctions(), success in DismOpenSession(), iRetVal = '{0}'", iRetval);
 #endregion
             }
             catch (Exception ex)
@@ -71,7 +71,7 @@ namespace com.hp.siam.deviceguard
 
         public bool SetWindowsFeature(string featureName, bool value)
         {
-            uint retVal = (uint)0;
+            uint retVal = 0;
             string[] pluginPaths = { };
 
             if (true == value)
@@ -108,7 +108,7 @@ namespace com.hp.siam.deviceguard
 
             switch (retVal)
             {
-                case (uint)0:
+                case 0:
                 // A pending restart counts as success, because the change applies after reboot.
                 case (uint)DeviceGuardFunctions.DismErrors.DISM_NERROR_SUCCESS_REBOOT_REQUIRED:
                     State.logger.verbose(String.Format("DismDisableFeature {0}, success", featureName));

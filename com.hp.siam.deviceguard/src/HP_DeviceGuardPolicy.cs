@@ -149,7 +149,7 @@ namespace com.hp.siam.deviceguard
 
                 item = new SiamGetItemResponse
                 {
-                    Code = 1, // Failure
+                    Code = (int)DGErrorcodes.DG_ERROR_FAILED_ITEM_NOT_KNOWN,
                     Name = operation.Name,
                     Value = "",
                     Info = DeviceGuardErrorCodeDictionary[DGErrorcodes.DG_ERROR_FAILED_ITEM_NOT_KNOWN]
@@ -246,7 +246,7 @@ namespace com.hp.siam.deviceguard
 
                 item = new SiamPutItemResponse
                 {
-                    Code = 1, // Failure
+                    Code = (int)DGErrorcodes.DG_ERROR_FAILED_ITEM_NOT_KNOWN,
                     Name = operation.Name, 
                     Info = DeviceGuardErrorCodeDictionary[DGErrorcodes.DG_ERROR_FAILED_ITEM_NOT_KNOWN]
                 };
@@ -269,16 +269,16 @@ namespace com.hp.siam.deviceguard
             {
                 item = new SiamExecResponseMethodItem
                 {
-                    Code = 0,
+                    Code = (int)ItemDispositionCode.OK,
                     Method = operation.Method,
-                    Info = SiamDirective.ItemDispositionCodeDictionary[0]
+                    Info = SiamDirective.ItemDispositionCodeDictionary[ItemDispositionCode.OK]
                 };
             }
             else
             {
                 item = new SiamExecResponseMethodItem
                 {
-                    Code = 1,
+                    Code = (int)ItemDispositionCode.OperationFailed,
                     Method = operation.Method,
                     Info = SiamDirective.ItemDispositionCodeDictionary[ItemDispositionCode.OperationFailed]
                 };
@@ -302,7 +302,7 @@ namespace com.hp.siam.deviceguard
             State.logger.verbose("Received GET document: {0}", xmlDocument);
 
             DocumentDispositionCode response = reqParser.DecodeRequestDirectives(xmlDocument, out directives, out isRollbackNeeded, SiamRequestDirectiveType.SiamGet);
-            if (response != 0)
+            if (response != DocumentDispositionCode.OK)
             {
                 State.logger.verbose("DecodeRequestDirectives() failed to process input.  response = {0}", response);
                 xmlResponse = "";
@@ -347,7 +347,7 @@ namespace com.hp.siam.deviceguard
             DocumentParser reqParser = new DocumentParser();
             List<SiamDirective> directives;
             DocumentDispositionCode response = reqParser.DecodeRequestDirectives(xmlDocument, out directives, out isRollbackNeeded, SiamRequestDirectiveType.SiamPut);
-            if (response != 0)
+            if (response != DocumentDispositionCode.OK)
             {
                 State.logger.verbose("DecodeRequestDirectives failed to process input. Response = {0}", response);
                 xmlResponse = "";
@@ -371,7 +371,7 @@ namespace com.hp.siam.deviceguard
                 {
                     item = evaluatePutOperation((SiamPut)ditem);
                     resp.responses.Add(item);
-                    if (returnCode == 0)
+                    if (returnCode == (int)DGErrorcodes.DG_OPERATION_SUCCESS)
                     {
                         returnCode = item.Code;
                     }
@@ -392,7 +392,7 @@ namespace com.hp.siam.deviceguard
             List<SiamDirective> directives;
             bool isRollbackNeeded = false;
             DocumentDispositionCode response = reqParser.DecodeRequestDirectives(xmlDocument, out directives, out isRollbackNeeded, SiamRequestDirectiveType.SiamExec);
-            if (response != 0)
+            if (response != DocumentDispositionCode.OK)
             {
                 State.logger.verbose("DecodeRequestDirectives failed to process input. Response = {0}", response);
                 xmlResponse = "";
@@ -425,7 +425,7 @@ namespace com.hp.siam.deviceguard
                             if (!State.managedMode.SetComponentManagedMode(item, State.RegisteredProviderCorrelationIdentifier))
                             {
                                 SiamExecResponseMethodItem item_failure = new SiamExecResponseMethodItem();
-                                item_failure.Code = 1;
+                                item_failure.Code = (int)ItemDispositionCode.OperationFailed;
                                 item_failure.Method = item.Method;
                                 item_failure.Info = SiamDirective.ItemDispositionCodeDictionary[ItemDispositionCode.OperationFailed];
                                 resp.responses.Add(item_failure);

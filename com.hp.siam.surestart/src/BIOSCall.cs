@@ -185,7 +185,7 @@ namespace com.hp.siam.surestart
                 }
 
                 moInData["Sign"] = m_abyBuf;
-                moInData["Command"] = (uint)(int)eCmd;
+                moInData["Command"] = (uint)eCmd;
 
                 //Sub command for this command
                 moInData["CommandType"] = iCmdType;
@@ -199,7 +199,7 @@ namespace com.hp.siam.surestart
                 moParamsIn["InData"] = moInData;
 
                 //Make the BIOS method call
-                ManagementBaseObject moResult = (System.Management.ManagementBaseObject)m_moBIntM.InvokeMethod("hpqBIOSInt" + ((uint)eSizeOut).ToString(), moParamsIn, null);
+                ManagementBaseObject moResult = m_moBIntM.InvokeMethod("hpqBIOSInt" + ((uint)eSizeOut).ToString(), moParamsIn, null);
 
                 //Get the results of the call
                 ManagementBaseObject moOutData = (System.Management.ManagementBaseObject)moResult["OutData"];

@@ -99,7 +99,7 @@ namespace com.hp.siam.surestart
                 // A nonzero response code yields an empty string, so WMI readers cannot tell a
                 // failed read from an empty setting.
                 SiamGetItemResponse siamGetItemResponse = GetSureStartPolicyValue("BootImagePreBootVerification");
-                if (siamGetItemResponse.Code == 0)
+                if (siamGetItemResponse.Code == (int)ItemDispositionCode.OK)
                 {
                     value = siamGetItemResponse.Value;
                 }
@@ -115,7 +115,7 @@ namespace com.hp.siam.surestart
             {
                 string value = string.Empty;
                 SiamGetItemResponse siamGetItemResponse = GetSureStartPolicyValue("BootImageRuntimeVerification");
-                if (siamGetItemResponse.Code == 0)
+                if (siamGetItemResponse.Code == (int)ItemDispositionCode.OK)
                 {
                     value = siamGetItemResponse.Value;
                 }
@@ -131,7 +131,7 @@ namespace com.hp.siam.surestart
             {
                 string value = string.Empty;
                 SiamGetItemResponse siamGetItemResponse = GetSureStartPolicyValue("SureStartBIOSSettingsProtection");
-                if (siamGetItemResponse.Code == 0)
+                if (siamGetItemResponse.Code == (int)ItemDispositionCode.OK)
                 {
                     value = siamGetItemResponse.Value;
                 }
@@ -147,7 +147,7 @@ namespace com.hp.siam.surestart
             {
                 string value = string.Empty;
                 SiamGetItemResponse siamGetItemResponse = GetSureStartPolicyValue("SureStartRecoveryPolicy");
-                if (siamGetItemResponse.Code == 0)
+                if (siamGetItemResponse.Code == (int)ItemDispositionCode.OK)
                 {
                     value = siamGetItemResponse.Value;
                 }
@@ -163,7 +163,7 @@ namespace com.hp.siam.surestart
             {
                 string value = string.Empty;
                 SiamGetItemResponse siamGetItemResponse = GetSureStartPolicyValue("RuntimeFWIntrusionPreventionAndOrDetection");
-                if (siamGetItemResponse.Code == 0)
+                if (siamGetItemResponse.Code == (int)ItemDispositionCode.OK)
                 {
                     value = siamGetItemResponse.Value;
                 }
@@ -179,7 +179,7 @@ namespace com.hp.siam.surestart
             {
                 string value = string.Empty;
                 SiamGetItemResponse siamGetItemResponse = GetSureStartPolicyValue("SureStartSecurityEventPolicy");
-                if (siamGetItemResponse.Code == 0)
+                if (siamGetItemResponse.Code == (int)ItemDispositionCode.OK)
                 {
                     value = siamGetItemResponse.Value;
                 }
@@ -195,7 +195,7 @@ namespace com.hp.siam.surestart
             {
                 string value = string.Empty;
                 SiamGetItemResponse siamGetItemResponse = GetSureStartPolicyValue("PromptOnNetworkControllerConfigChange");
-                if (siamGetItemResponse.Code == 0)
+                if (siamGetItemResponse.Code == (int)ItemDispositionCode.OK)
                 {
                     value = siamGetItemResponse.Value;
                 }
@@ -211,7 +211,7 @@ namespace com.hp.siam.surestart
             {
                 string value = string.Empty;
                 SiamGetItemResponse siamGetItemResponse = GetSureStartPolicyValue("LockBIOSVersion");
-                if (siamGetItemResponse.Code == 0)
+                if (siamGetItemResponse.Code == (int)ItemDispositionCode.OK)
                 {
                     value = siamGetItemResponse.Value;
                 }
@@ -237,7 +237,7 @@ namespace com.hp.siam.surestart
                 {
                     siamGetItemResponse = GetSureStartPolicyValue("SaveRestoreSystemHardDriveMBR");
                 }
-                if (siamGetItemResponse.Code == 0)
+                if (siamGetItemResponse.Code == (int)ItemDispositionCode.OK)
                 {
                     value = siamGetItemResponse.Value;
                 }
@@ -296,7 +296,6 @@ namespace com.hp.siam.surestart
                 // Each repeat reaches the same result and writes the same value again.
                 foreach (var query in disks)
                 {
-                    var ii = query["DeviceId"];
                     using (var q2 = new ManagementObjectSearcher("select * from Win32_LogicalDiskToPartition"))
                     using (ManagementObjectCollection links = q2.Get())
                     foreach (ManagementObject drive in links)
@@ -434,7 +433,7 @@ namespace com.hp.siam.surestart
         {
             State.logger.tracein("Policy name = '{0}'", sPolicyName);
 
-            ItemDispositionCode iRC = 0;
+            ItemDispositionCode iRC = ItemDispositionCode.OK;
             int iSubCode = 0;
             string sSubCodeInfo = string.Empty;
 
@@ -590,7 +589,7 @@ namespace com.hp.siam.surestart
         static SiamPutItemResponse SetSureStartPolicyValue(string sPolicyName, string sPolicyValue, List<BeamParam> BEAMParams = null)
         {
             State.logger.tracein("Policy name = '{0}'.  New value: '{1}'", sPolicyName, sPolicyValue);
-            ItemDispositionCode iRC = 0;
+            ItemDispositionCode iRC = ItemDispositionCode.OK;
             var adapter = new BiosWmiAdapter(AdapteeType.BiosWmiSet);
             // A null or empty list both select the legacy password path.
             var isBEAMRequest = BEAMParams != null && BEAMParams.Count > 0;
@@ -829,7 +828,7 @@ namespace com.hp.siam.surestart
                             // Each non-empty "put" parameter holds a full put document that is
                             // applied through put. A refused document or a failed item answers the
                             // method with OperationFailed; the nested response itself is not passed on.
-                            foreach (SiamExecParameter b in (List<SiamExecParameter>)item.Parameters)
+                            foreach (SiamExecParameter b in item.Parameters)
                             {
                                 if (b.Name.Equals("put"))
                                 {
@@ -838,7 +837,7 @@ namespace com.hp.siam.surestart
                                         State.logger.verbose("SetComponentManagedMode(), b.Name = {0}", b.Name);
                                         State.logger.verbose("SetComponentManagedMode(), b.Value length = {0}", b.Value.Length);
 
-                                        string strPUTXMLDoc = (string)b.Value;
+                                        string strPUTXMLDoc = b.Value;
                                         State.logger.verbose("SetComponentManagedMode(), strPUTXMLDoc length = {0}", strPUTXMLDoc.Length);
                                         putFailed |= put(strPUTXMLDoc, out xmlResponse) != (int)DocumentDispositionCode.OK
                                             || XElement.Parse(xmlResponse).Elements().Any(e => (int)e.Attribute("Code") != (int)ItemDispositionCode.OK);

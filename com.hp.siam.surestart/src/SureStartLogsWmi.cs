@@ -178,32 +178,32 @@ namespace com.hp.siam.surestart
 
             if (iRet == 0 && iBiosRet == 0)
             {
-                entry.Status = (byte)abyBiosOutData[0];
-                entry.MessageNum = (byte)abyBiosOutData[1];
+                entry.Status = abyBiosOutData[0];
+                entry.MessageNum = abyBiosOutData[1];
                 // Each date/time byte is printed as two hex digits, which reads the fields as
                 // binary-coded decimal: byte 0x59 becomes "59". Bytes 7 down to 2 hold year,
                 // month, day, hour, minute and second. The year byte gives only the last two
                 // digits after the fixed "20".
                 entry.Timestamp = String.Format("20{0:X2}-{1:X2}-{2:X2}T{3:X2}:{4:X2}:{5:X2}",
-                    (byte)abyBiosOutData[7],
-                    (byte)abyBiosOutData[6],
-                    (byte)abyBiosOutData[5],
-                    (byte)abyBiosOutData[4],
-                    (byte)abyBiosOutData[3],
-                    (byte)abyBiosOutData[2]);
+                    abyBiosOutData[7],
+                    abyBiosOutData[6],
+                    abyBiosOutData[5],
+                    abyBiosOutData[4],
+                    abyBiosOutData[3],
+                    abyBiosOutData[2]);
                 // Byte 11 packs flags: bit 0 is Accurate and bits 1-2 are the system state. For
                 // 0x05, Accurate is true and SystemState is (5 >> 1) & 3 = 2.
-                entry.Accurate = ((byte)abyBiosOutData[11] & 0x1) == 1;
-                entry.SystemState = (byte)(((byte)abyBiosOutData[11] >> 1) & 0x3);
-                entry.SourceId = (byte)abyBiosOutData[8];
-                entry.EventId = (byte)abyBiosOutData[9];
-                entry.Severity = (byte)abyBiosOutData[10];
+                entry.Accurate = (abyBiosOutData[11] & 0x1) == 1;
+                entry.SystemState = (byte)((abyBiosOutData[11] >> 1) & 0x3);
+                entry.SourceId = abyBiosOutData[8];
+                entry.EventId = abyBiosOutData[9];
+                entry.Severity = abyBiosOutData[10];
                 // Data1 keeps the whole of byte 11, so it repeats the flag bits decoded above.
-                entry.Data1 = (byte)abyBiosOutData[11];
-                entry.Data2 = (byte)abyBiosOutData[12];
-                entry.Data3 = (byte)abyBiosOutData[13];
-                entry.Data4 = (byte)abyBiosOutData[14];
-                entry.Data5 = (byte)abyBiosOutData[15];
+                entry.Data1 = abyBiosOutData[11];
+                entry.Data2 = abyBiosOutData[12];
+                entry.Data3 = abyBiosOutData[13];
+                entry.Data4 = abyBiosOutData[14];
+                entry.Data5 = abyBiosOutData[15];
             }
             else
             {
