@@ -356,29 +356,27 @@ namespace com.hp.dfm.bioswmi
         }
 
         /// <summary>
-        /// Not thread-safe, because the shared parameter object is mutated in place. The variable
-        /// named as a copy refers to the same object.
+        /// Not thread-safe, because the shared parameter object is mutated in place.
         /// </summary>
         public BiosMethodReturnCodes WriteSetting(string name, string value, string password = null)
         {
-            ManagementBaseObject callParmsCopy = _callParams;
-            callParmsCopy["Name"] = name;
+            _callParams["Name"] = name;
             // The value for "Setup Password" gets the UTF-16 prefix so that the new password is
             // sent in the same encoding as the authorizing one.
-            callParmsCopy["Value"] = (name == "Setup Password") ? BiosPassword.FormatUTF16(value) : value;
+            _callParams["Value"] = (name == "Setup Password") ? BiosPassword.FormatUTF16(value) : value;
 
             // A password starting with "<BEAM/>" is passed through unchanged. Any other password,
             // including null, is UTF-16 prefixed, so null sends only the bare prefix.
             if (!(password == null) && password.StartsWith("<BEAM/>"))
             {
-                callParmsCopy["Password"] = password;
+                _callParams["Password"] = password;
             }
             else
             {
-                callParmsCopy["Password"] = BiosPassword.FormatUTF16(password);
+                _callParams["Password"] = BiosPassword.FormatUTF16(password);
             }
             
-            using (ManagementBaseObject result = _biosInterfaceInstance.InvokeMethod("SetBIOSSetting", callParmsCopy, null))
+            using (ManagementBaseObject result = _biosInterfaceInstance.InvokeMethod("SetBIOSSetting", _callParams, null))
             {
                 // Return codes 0 to 6 map to Success or a specific exception, and anything else
                 // throws BiosWmiUnspecifiedError. As a result, a non-success code is never
@@ -411,11 +409,11 @@ namespace com.hp.dfm.bioswmi
         /// </summary>
         public BiosMethodReturnCodes ResetToDefaults(string password = "")
         {
-            ManagementBaseObject callParmsCopy = _biosInterfaceInstance.GetMethodParameters("SetSystemDefaults");
-            callParmsCopy["Password"] = BiosPassword.FormatUTF16(password);
+            ManagementBaseObject callParams = _biosInterfaceInstance.GetMethodParameters("SetSystemDefaults");
+            callParams["Password"] = BiosPassword.FormatUTF16(password);
 
-            using (callParmsCopy)
-            using (ManagementBaseObject result = _biosInterfaceInstance.InvokeMethod("SetSystemDefaults", callParmsCopy, null))
+            using (callParams)
+            using (ManagementBaseObject result = _biosInterfaceInstance.InvokeMethod("SetSystemDefaults", callParams, null))
             {
                 switch ((uint)result["Return"])
                 {

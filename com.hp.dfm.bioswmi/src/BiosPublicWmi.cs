@@ -22,7 +22,7 @@ namespace com.hp.dfm.bioswmi
         /// Internal codes are negative so that they never collide with WMI return codes in the
         /// shared lookup tables.
         /// </summary>
-        private enum INTERNAL_ERRROR: int
+        private enum INTERNAL_ERROR: int
         {
             NoWMIMgmtObj = -1,
             WrongVarType = -2,
@@ -56,13 +56,13 @@ namespace com.hp.dfm.bioswmi
 
                 if (moSetting == null)
                 {
-                    rc = (int)INTERNAL_ERRROR.NoWMIMgmtObj;
+                    rc = (int)INTERNAL_ERROR.NoWMIMgmtObj;
                 }
 
             }
             catch(ManagementException mgmtE){
                 State.logger.error("ManagementException {0} occurred while querying for WMI data (name = '{1}'): {2}", mgmtE.ErrorCode, sName, mgmtE);
-                rc = (int)INTERNAL_ERRROR.MgmtException;
+                rc = (int)INTERNAL_ERROR.MgmtException;
             }
             
             return rc;
@@ -106,7 +106,7 @@ namespace com.hp.dfm.bioswmi
             catch (ManagementException mgmtE)
             {
                 State.logger.verbose("ManagementException {0} occurred while querying for WMI data (name = '{1}'): {2}", mgmtE.ErrorCode, sName, mgmtE.Message);
-                rc = (int)INTERNAL_ERRROR.MgmtException;
+                rc = (int)INTERNAL_ERROR.MgmtException;
             }
 
             return GetDispositionCode(rc);
@@ -132,7 +132,7 @@ namespace com.hp.dfm.bioswmi
                 }
                 else
                 {
-                    rc = (int)INTERNAL_ERRROR.WrongVarType;
+                    rc = (int)INTERNAL_ERROR.WrongVarType;
                 }
             }
 
@@ -164,7 +164,7 @@ namespace com.hp.dfm.bioswmi
                 }
                 else
                 {
-                    rc = (int)INTERNAL_ERRROR.WrongVarType;
+                    rc = (int)INTERNAL_ERROR.WrongVarType;
                 }
             }
 
@@ -196,7 +196,7 @@ namespace com.hp.dfm.bioswmi
                 }
                 else
                 {
-                    rc = (int)INTERNAL_ERRROR.WrongVarType;
+                    rc = (int)INTERNAL_ERROR.WrongVarType;
                 }
             }
             
@@ -233,7 +233,7 @@ namespace com.hp.dfm.bioswmi
                 }
                 else
                 {
-                    rc = (int)INTERNAL_ERRROR.WrongVarType;
+                    rc = (int)INTERNAL_ERROR.WrongVarType;
                 }
             }
 
@@ -257,10 +257,10 @@ namespace com.hp.dfm.bioswmi
                 { 32768, ItemDispositionCode.PermissionDenied },
                 { 32769, ItemDispositionCode.DependencyError },
                 { 32770, ItemDispositionCode.DependencyError },
-                { (int)INTERNAL_ERRROR.NoWMIMgmtObj, ItemDispositionCode.NotExist },
-                { (int)INTERNAL_ERRROR.WrongVarType, ItemDispositionCode.DependencyError },
-                { (int)INTERNAL_ERRROR.MissingInterface, ItemDispositionCode.NotSupported },
-                { (int)INTERNAL_ERRROR.MgmtException, ItemDispositionCode.NotPreset }
+                { (int)INTERNAL_ERROR.NoWMIMgmtObj, ItemDispositionCode.NotExist },
+                { (int)INTERNAL_ERROR.WrongVarType, ItemDispositionCode.DependencyError },
+                { (int)INTERNAL_ERROR.MissingInterface, ItemDispositionCode.NotSupported },
+                { (int)INTERNAL_ERROR.MgmtException, ItemDispositionCode.NotPreset }
             };
 
             // Any code not in the table is reported as SystemCallFailure.
@@ -288,10 +288,10 @@ namespace com.hp.dfm.bioswmi
                 { 32768, "Security policy is violated." },
                 { 32769, "Dependency condition is not met." },
                 { 32770, "Unsupported configuration." },
-                { (int)INTERNAL_ERRROR.NoWMIMgmtObj, "-1 No WMI ManagementObject found for the setting" },
-                { (int)INTERNAL_ERRROR.WrongVarType, "-2 Caller's output variable does not match the type of the requested setting" },
-                { (int)INTERNAL_ERRROR.MissingInterface, "-3 Could not find instance of HPBIOS_BIOSSettingInteface" },
-                { (int)INTERNAL_ERRROR.MgmtException, "-6 Exception caught while querying for WMI data -- check logs for details" }
+                { (int)INTERNAL_ERROR.NoWMIMgmtObj, "-1 No WMI ManagementObject found for the setting" },
+                { (int)INTERNAL_ERROR.WrongVarType, "-2 Caller's output variable does not match the type of the requested setting" },
+                { (int)INTERNAL_ERROR.MissingInterface, "-3 Could not find instance of HPBIOS_BIOSSettingInteface" },
+                { (int)INTERNAL_ERROR.MgmtException, "-6 Exception caught while querying for WMI data -- check logs for details" }
             };
 
             if (!myDic.TryGetValue(iStatusCode, out sInfo))

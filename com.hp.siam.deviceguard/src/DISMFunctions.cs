@@ -110,7 +110,7 @@ namespace com.hp.siam.deviceguard
             {
                 case 0:
                 // A pending restart counts as success, because the change applies after reboot.
-                case (uint)DeviceGuardFunctions.DismErrors.DISM_NERROR_SUCCESS_REBOOT_REQUIRED:
+                case (uint)DeviceGuardFunctions.DismErrors.DISM_ERROR_SUCCESS_REBOOT_REQUIRED:
                     State.logger.verbose(String.Format("DismDisableFeature {0}, success", featureName));
                     return true;
             }

@@ -42,7 +42,7 @@ namespace com.hp.siam.deviceguard
 
         public enum DismErrors : uint
         {
-            DISM_NERROR_SUCCESS_REBOOT_REQUIRED = WinError.ERROR_SUCCESS_REBOOT_REQUIRED
+            DISM_ERROR_SUCCESS_REBOOT_REQUIRED = WinError.ERROR_SUCCESS_REBOOT_REQUIRED
         }
 
         public enum DismPackageIdentifier

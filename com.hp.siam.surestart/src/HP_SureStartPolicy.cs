@@ -292,42 +292,42 @@ namespace com.hp.siam.surestart
 
                 using (ManagementObjectSearcher disksearch = new ManagementObjectSearcher("select * from Win32_DiskDrive"))
                 using (ManagementObjectCollection disks = disksearch.Get())
-                // The inner association query does not use the drive, so it repeats once per disk.
+                // The inner association query does not use the disk, so it repeats once per disk.
                 // Each repeat reaches the same result and writes the same value again.
-                foreach (var query in disks)
+                foreach (var disk in disks)
                 {
-                    using (var q2 = new ManagementObjectSearcher("select * from Win32_LogicalDiskToPartition"))
-                    using (ManagementObjectCollection links = q2.Get())
-                    foreach (ManagementObject drive in links)
+                    using (var linkSearch = new ManagementObjectSearcher("select * from Win32_LogicalDiskToPartition"))
+                    using (ManagementObjectCollection links = linkSearch.Get())
+                    foreach (ManagementObject link in links)
                     {
-                        var w = drive["Antecedent"];
+                        var antecedent = link["Antecedent"];
 
-                        var dependent = drive.Properties["Dependent"].Value.ToString();
+                        var dependent = link.Properties["Dependent"].Value.ToString();
                         // This depends on the WMI object path having exactly one '=' before the
                         // key value. Index 1 is the quoted value that follows it.
                         List<string> parsedvalue = dependent.Split('=').ToList();
                         if (parsedvalue[1].Equals(child_sysdirectory))
                         {
-                            string partitiondiskid = w.ToString();
+                            string partitiondiskid = antecedent.ToString();
                             List<string> stringVal = partitiondiskid.Split('=').ToList();
                             //stringVal[1] holds the partition disk id
-                            string temp = stringVal[1].Replace("\"", "");
+                            string partitionName = stringVal[1].Replace("\"", "");
 
                             // stringVal[1] still carries its quotes, so it can go straight into
-                            // the WQL literal. temp is stripped of them so it can be compared with
-                            // Name.
+                            // the WQL literal. partitionName is stripped of them so it can be
+                            // compared with Name.
                             using (ManagementObjectSearcher innerdisksearch = new ManagementObjectSearcher($"select * from Win32_DiskPartition where DeviceID = {stringVal[1]}"))
                             using (ManagementObjectCollection partitions = innerdisksearch.Get())
-                            foreach (var q in partitions)
+                            foreach (var partition in partitions)
                             {
-                                if (temp.Equals(q.Properties["Name"].Value))
+                                if (partitionName.Equals(partition.Properties["Name"].Value))
                                 {
-                                    State.logger.verbose("IdentifyPartitionType, Name = {0}", q.Properties["Name"].Value);
-                                    State.logger.verbose("IdentifyPartitionType, Description = {0}", q.Properties["Description"].Value);
-                                    State.logger.verbose("IdentifyPartitionType, Type = {0}", q.Properties["Type"].Value);
+                                    State.logger.verbose("IdentifyPartitionType, Name = {0}", partition.Properties["Name"].Value);
+                                    State.logger.verbose("IdentifyPartitionType, Description = {0}", partition.Properties["Description"].Value);
+                                    State.logger.verbose("IdentifyPartitionType, Type = {0}", partition.Properties["Type"].Value);
                                     // This cast throws if Description is null. The outer catch
                                     // then turns the whole result into UNKNOWN.
-                                    if (((string)q.Properties["Description"].Value).Contains("GPT"))
+                                    if (((string)partition.Properties["Description"].Value).Contains("GPT"))
                                     {
                                         State.logger.verbose("IdentifyPartitionType, Its GPT partition");
                                         partitiontype = PartitionType.GPT;

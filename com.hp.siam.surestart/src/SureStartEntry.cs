@@ -72,7 +72,7 @@ namespace com.hp.siam.surestart
             _text = entry.Text;
         }
 
-        static HP_SureStartAuditLogEntry make_property(AuditLogEntry entry)
+        static HP_SureStartAuditLogEntry MakeInstance(AuditLogEntry entry)
         {
             return new HP_SureStartAuditLogEntry(entry);
         }
@@ -86,7 +86,7 @@ namespace com.hp.siam.surestart
         {
             foreach(var entry in GetAuditLogs())
             {
-                yield return make_property(entry);
+                yield return MakeInstance(entry);
             }
         }
 
@@ -107,7 +107,7 @@ namespace com.hp.siam.surestart
                 {
                     if (entry.InstanceId == sInstanceId)
                     {
-                        return make_property(entry);
+                        return MakeInstance(entry);
                     }
                 }
             }

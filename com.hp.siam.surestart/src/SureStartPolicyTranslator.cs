@@ -159,32 +159,32 @@ namespace com.hp.siam.surestart
         {
             State.logger.tracein();
 
-            BiosWmiAdapter m_BiosWmiAdapter = new BiosWmiAdapter(AdapteeType.WMI);
+            BiosWmiAdapter biosWmiAdapter = new BiosWmiAdapter(AdapteeType.WMI);
             String sPolicyName;
 
             // The Intel and AMD level 3 names differ only here, so this pair of probes is what
             // tells the vendors apart at level 3.
-            if (ItemDispositionCode.Success == m_BiosWmiAdapter.GetBiosSettingValue(PROPNAME_SS3INTEL_RUNTIME_FW_INTRUSION_PREVENTION_ANDOR_DETECTION, out sPolicyName))
+            if (ItemDispositionCode.Success == biosWmiAdapter.GetBiosSettingValue(PROPNAME_SS3INTEL_RUNTIME_FW_INTRUSION_PREVENTION_ANDOR_DETECTION, out sPolicyName))
             {
                 m_ssLevel = 3;
                 m_ssVendor = enSSVendor.SS_VENDOR_INTEL;
             }
-            else if (ItemDispositionCode.Success == m_BiosWmiAdapter.GetBiosSettingValue(PROPNAME_SS3AMD_RUNTIME_FW_INTRUSION_PREVENTION_ANDOR_DETECTION, out sPolicyName))
+            else if (ItemDispositionCode.Success == biosWmiAdapter.GetBiosSettingValue(PROPNAME_SS3AMD_RUNTIME_FW_INTRUSION_PREVENTION_ANDOR_DETECTION, out sPolicyName))
             {
                 m_ssLevel = 3;
                 m_ssVendor = enSSVendor.SS_VENDOR_AMD;
             }
-            else if (ItemDispositionCode.Success == m_BiosWmiAdapter.GetBiosSettingValue(PROPNAME_SS2INTEL_PROMPT_ON_NETWORK_CONTROLLER_CONFIG_CHANGE, out sPolicyName))
+            else if (ItemDispositionCode.Success == biosWmiAdapter.GetBiosSettingValue(PROPNAME_SS2INTEL_PROMPT_ON_NETWORK_CONTROLLER_CONFIG_CHANGE, out sPolicyName))
             {
                 m_ssLevel = 2;
                 m_ssVendor = enSSVendor.SS_VENDOR_INTEL;
             }
-            else if (ItemDispositionCode.Success == m_BiosWmiAdapter.GetBiosSettingValue(PROPNAME_SS2AMD_SAVE_RESTORE_SYSTEM_HARD_DRIVE_MBR, out sPolicyName))
+            else if (ItemDispositionCode.Success == biosWmiAdapter.GetBiosSettingValue(PROPNAME_SS2AMD_SAVE_RESTORE_SYSTEM_HARD_DRIVE_MBR, out sPolicyName))
             {
                 m_ssLevel = 2;
                 m_ssVendor = enSSVendor.SS_VENDOR_AMD;
             }
-            else if (ItemDispositionCode.Success == m_BiosWmiAdapter.GetBiosSettingValue(PROPNAME_SS1_SAVE_RESTORE_SYSTEM_HARD_DRIVE_MBR, out sPolicyName))
+            else if (ItemDispositionCode.Success == biosWmiAdapter.GetBiosSettingValue(PROPNAME_SS1_SAVE_RESTORE_SYSTEM_HARD_DRIVE_MBR, out sPolicyName))
             {
                 m_ssLevel = 1;
                 m_ssVendor = enSSVendor.SS_VENDOR_INTEL;
