@@ -132,12 +132,12 @@ namespace com.hp.siam.deviceguard
                 // featureValue false.
                 if (pDismFeatureInfo != IntPtr.Zero)
                 {
-                    DeviceGuardFunctions.DismNativeMethods.DismFeatureInfo_ info =
-                        (DeviceGuardFunctions.DismNativeMethods.DismFeatureInfo_)Marshal.PtrToStructure(pDismFeatureInfo, typeof(DeviceGuardFunctions.DismNativeMethods.DismFeatureInfo_));
+                    DeviceGuardFunctions.DismNativeMethods.DismFeatureInfo info =
+                        (DeviceGuardFunctions.DismNativeMethods.DismFeatureInfo)Marshal.PtrToStructure(pDismFeatureInfo, typeof(DeviceGuardFunctions.DismNativeMethods.DismFeatureInfo));
                     DeviceGuardFunctions.DismNativeMethods.DismDelete(pDismFeatureInfo);
 
                     // Only Installed maps to true; any other state reports false.
-                    if ((DeviceGuardFunctions.DismNativeMethods.DismPackageFeatureState)info.FeatureState == DeviceGuardFunctions.DismNativeMethods.DismPackageFeatureState.Installed)
+                    if (info.FeatureState == DeviceGuardFunctions.DismNativeMethods.DismPackageFeatureState.Installed)
                     {
                         featureValue = true;
                     }

@@ -83,7 +83,7 @@ namespace com.hp.siam.deviceguard
             }
 
             [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
-            public struct DismFeatureInfo_
+            public struct DismFeatureInfo
             {
                 public string FeatureName;
                 public DismPackageFeatureState FeatureState;
